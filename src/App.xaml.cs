@@ -1,0 +1,5 @@
+using System.Windows;
+
+namespace SollaVik;
+
+public partial class App : Application { }
