@@ -314,6 +314,18 @@ public partial class MainWindow : Window
         ListThreats.Items.Refresh();
     }
 
+    private void ShowResults(ScanResult result)
+    {
+        PanelScanning.Visibility = Visibility.Collapsed;
+        PanelResults.Visibility = Visibility.Visible;
+        TxtResultSummary.Text =
+            $"Archivos analizados: {result.FilesScanned:N0} — Amenazas: {result.ThreatsFound} — " +
+            $"Duración: {(int)result.Duration.TotalMinutes}:{result.Duration.Seconds:D2}";
+
+        // El reporte se envía en segundo plano; SendReport nunca lanza excepciones.
+        _ = _report.SendReport(result);
+    }
+
     private void ResetToStart()
     {
         PanelScanning.Visibility = Visibility.Collapsed;
