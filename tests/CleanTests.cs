@@ -32,4 +32,19 @@ public class CleanTests
         Assert.False(await new ClamEngine().Quarantine(threat));
         Assert.Equal("Cuarentena", threat.Action);
     }
+
+    [Fact]
+    public void Delete_RemovesTheFile_AndFailsForAFileAlreadyGone()
+    {
+        var file = Path.Combine(TestEnv.NewDir(), "malo.exe");
+        File.WriteAllText(file, "contenido");
+        var threat = new ThreatItem { FilePath = file };
+        var engine = new ClamEngine();
+
+        Assert.True(engine.Delete(threat));
+        Assert.False(File.Exists(file));
+        Assert.Equal("Eliminado", threat.Action);
+
+        Assert.False(engine.Delete(new ThreatItem { FilePath = file }));
+    }
 }

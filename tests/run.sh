@@ -3,6 +3,14 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
+# El escáner real de Debian y la firma de prueba en su carpeta de bases por defecto.
+if ! command -v clamscan >/dev/null; then
+  apt-get update -qq
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq clamav
+fi
+mkdir -p /var/lib/clamav
+cp stubs/clamav/test.hdb /var/lib/clamav/
+
 dotnet build src/SollaVik.csproj
 dotnet build tests/SollaVik.Tests.csproj
 
