@@ -6,6 +6,10 @@ public class EntornoCollection { }
 
 internal static class TestEnv
 {
+    /// <summary>Root del servidor sustituto (stubs/server) que arranca tests/run.sh.</summary>
+    public static string StubRoot => Environment.GetEnvironmentVariable("STUB_SERVER_ROOT")
+        ?? throw new InvalidOperationException("STUB_SERVER_ROOT no está definido: use bash tests/run.sh");
+
     public static string NewDir()
     {
         var dir = Path.Combine(Path.GetTempPath(), "vellabex-test-" + Guid.NewGuid().ToString("N"));

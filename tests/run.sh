@@ -13,9 +13,19 @@ cp stubs/clamav/test.hdb /var/lib/clamav/
 
 dotnet build src/SollaVik.csproj
 dotnet build tests/SollaVik.Tests.csproj
+dotnet build stubs/server/StubServer.csproj
+
+# El sustituto de los mirrors de firmas, del servidor de reportes y de VirusTotal, en un root temporal.
+stub=$(mktemp -d)
+mkdir "$stub/root"
+dotnet stubs/server/bin/Debug/net10.0/StubServer.dll "$stub/root" "$stub/cert.pem" > "$stub/port" &
+stub_pid=$!
+trap 'kill $stub_pid' EXIT
+for _ in $(seq 150); do [ -s "$stub/port" ] && break; sleep 0.2; done
 
 log=$(mktemp)
 status=0
-dotnet test tests/SollaVik.Tests.csproj --no-build 2>&1 | tee "$log" || status=$?
+HTTPS_PROXY="http://127.0.0.1:$(cat "$stub/port")" SSL_CERT_FILE="$stub/cert.pem" STUB_SERVER_ROOT="$stub/root" \
+  dotnet test tests/SollaVik.Tests.csproj --no-build 2>&1 | tee "$log" || status=$?
 sed -nE 's/.*Failed: +([0-9]+), Passed: +([0-9]+),.*/\2 passed, \1 failed/p' "$log"
 exit $status
