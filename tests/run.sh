@@ -25,7 +25,8 @@ for _ in $(seq 150); do [ -s "$stub/port" ] && break; sleep 0.2; done
 
 log=$(mktemp)
 status=0
+# netsh e ipconfig sustitutos, primero en el PATH.
 HTTPS_PROXY="http://127.0.0.1:$(cat "$stub/port")" SSL_CERT_FILE="$stub/cert.pem" STUB_SERVER_ROOT="$stub/root" \
-  dotnet test tests/SollaVik.Tests.csproj --no-build 2>&1 | tee "$log" || status=$?
+  PATH="$PWD/stubs/bin:$PATH" dotnet test tests/SollaVik.Tests.csproj --no-build 2>&1 | tee "$log" || status=$?
 sed -nE 's/.*Failed: +([0-9]+), Passed: +([0-9]+),.*/\2 passed, \1 failed/p' "$log"
 exit $status
