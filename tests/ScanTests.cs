@@ -63,6 +63,24 @@ public class ScanTests
     }
 
     [Fact]
+    public async Task Scan_FinishesWhenTheScannerWritesManyErrors()
+    {
+        // Archivos .xz dañados (solo la cabecera): clamscan escribe un error por cada uno en stderr,
+        // más de lo que cabe en la tubería.
+        var folder = TestEnv.NewDir();
+        var header = Convert.FromHexString("FD377A585A000004E6D6B446");
+        for (int i = 0; i < 1200; i++)
+            File.WriteAllBytes(Path.Combine(folder, $"descarga{i}.xz"), [.. header, .. System.Text.Encoding.ASCII.GetBytes($"archivo {i}")]);
+        var engine = new ClamEngine();
+        await engine.Initialize(true);
+
+        // En otro hilo: EndOfStream bloquea el hilo que llama.
+        var result = await Task.Run(() => engine.Scan(new List<string> { folder }, CancellationToken.None)).WaitAsync(TimeSpan.FromSeconds(60));
+
+        Assert.Equal(1200, result.FilesScanned);
+    }
+
+    [Fact]
     public async Task Cancel_StopsTheScanAndTheSignatureUpdate()
     {
         var folder = TestEnv.NewDir();

@@ -363,6 +363,9 @@ public class ClamEngine
             // The using statement disposes each process at the end of its loop iteration.
             using var proc = Process.Start(psi);
             if (proc is null) continue;
+            // Stderr is drained in the background, so many scanner warnings cannot fill its pipe
+            // and block clamscan while stdout is read below.
+            proc.BeginErrorReadLine();
 
             while (!proc.StandardOutput.EndOfStream)
             {
@@ -430,8 +433,7 @@ public class ClamEngine
                 }
             }
 
-            // Stderr is redirected but never read. The result here is the same whether the wait
-            // succeeds, is cancelled or fails.
+            // The result here is the same whether the wait succeeds, is cancelled or fails.
             try { await proc.WaitForExitAsync(ct); } catch { }
         }
 

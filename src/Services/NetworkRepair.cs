@@ -392,16 +392,15 @@ public class NetworkRepair
                 // Buscar nombre de regla
                 if (trimmed.StartsWith("Nombre de regla:") || trimmed.StartsWith("Rule Name:"))
                 {
-                    // Split(':')[1] keeps only the text up to the next colon, so a name containing
-                    // a colon is cut short.
-                    var ruleName = trimmed.Split(':')[1].Trim();
+                    // Everything after the first colon, so a name containing a colon stays whole.
+                    var ruleName = trimmed.Split(':', 2)[1].Trim();
                     // Check: si la regla bloquea tráfico sospechoso saliente
                     bool isSuspicious = false;
-                    // Looks up to 14 lines ahead for the action. A block belonging to the next
-                    // rule can fall inside that window.
+                    // Looks up to 14 lines ahead for the action, stopping at the next rule's name.
                     for (int j = i + 1; j < Math.Min(i + 15, lines.Length); j++)
                     {
                         var innerLine = lines[j].Trim();
+                        if (innerLine.StartsWith("Nombre de regla:") || innerLine.StartsWith("Rule Name:")) break;
                         if (innerLine.Contains("Bloquear") || innerLine.Contains("Block"))
                         {
                             // Si bloquea y el nombre es extraño (no describe seguridad)

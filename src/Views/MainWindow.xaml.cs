@@ -380,6 +380,7 @@ public partial class MainWindow : Window
                         procDirs.Add(Path.GetDirectoryName(p.MainModule.FileName)!);
                 }
                 catch { }
+                finally { p.Dispose(); }
             }
             foreach (var d in procDirs)
             {
