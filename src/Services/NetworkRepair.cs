@@ -93,7 +93,7 @@ public class NetworkRepair
     }
 
     // ─────────────────────────────────────────────
-    // TIER 1: Hosts file
+    // Hosts file
     // ─────────────────────────────────────────────
 
     private async Task CleanHostsFile(RepairResult result)
@@ -194,7 +194,7 @@ public class NetworkRepair
     }
 
     // ─────────────────────────────────────────────
-    // TIER 2: Proxy
+    // Proxy
     // ─────────────────────────────────────────────
 
     private async Task RemoveMaliciousProxy(RepairResult result)
@@ -253,7 +253,7 @@ public class NetworkRepair
     }
 
     // ─────────────────────────────────────────────
-    // TIER 3: DNS
+    // DNS
     // ─────────────────────────────────────────────
 
     private async Task RepairDns(RepairResult result)
@@ -314,7 +314,7 @@ public class NetworkRepair
     }
 
     // ─────────────────────────────────────────────
-    // TIER 4: Winsock
+    // Winsock
     // ─────────────────────────────────────────────
 
     private async Task ResetWinsock(RepairResult result)
@@ -409,8 +409,7 @@ public class NetworkRepair
                                 !ruleName.Contains("Core Networking") &&
                                 (ruleName.Contains("Update") || ruleName.Contains("Security") ||
                                  ruleName.Contains("antivirus", StringComparison.OrdinalIgnoreCase) ||
-                                 System.Text.RegularExpressions.Regex.IsMatch(ruleName, @"^[a-f0-9]{8,}$",
-                                     System.Text.RegularExpressions.RegexOptions.IgnoreCase)))
+                                 Regex.IsMatch(ruleName, @"^[a-f0-9]{8,}$", RegexOptions.IgnoreCase)))
                             {
                                 isSuspicious = true;
                                 break;
