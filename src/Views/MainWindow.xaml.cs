@@ -279,8 +279,7 @@ public partial class MainWindow : Window
                 lines.AppendLine("\n⚡ Se recomienda reiniciar el equipo para completar la reparación.");
 
             MessageBox.Show(lines.ToString(), "VellaBex — Resultado",
-                MessageBoxButton.OK,
-                result.IssuesFixed > 0 ? MessageBoxImage.Information : MessageBoxImage.Information);
+                MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch (Exception ex)
         {
@@ -309,8 +308,8 @@ public partial class MainWindow : Window
     {
         // Acts as a toggle: if any item is unselected, every item becomes selected; only when all
         // are already selected does it clear them all.
-        var allSelected = _threats.Any(t => !t.Selected);
-        foreach (var t in _threats) t.Selected = allSelected;
+        var selectAll = _threats.Any(t => !t.Selected);
+        foreach (var t in _threats) t.Selected = selectAll;
         ListThreats.Items.Refresh();
     }
 
